@@ -24,7 +24,7 @@ namespace Telmeria.EvriLix
         {
             // Asks the service for every account tied to this login; an empty list is what
             // separates bad identifiers from an account that only needs migration.
-            var hubics = AnonymousRequestFactory.Instance.Request<List<JSONSysatiaStruct>>(Dispatcher.Sysatia, "getHubics", login).CheckAnswer();
+            var hubics = AnonymousRequestFactory.Instance.Request<List<JSONSysatiaStruct>>(Dispatcher.Sysatia, "getHubics", new { login }).CheckAnswer();
 
             // Only an account on infrastructure version 4 with a known offer can be used; the
             // first match wins when several qualify.
@@ -57,7 +57,7 @@ namespace Telmeria.EvriLix
         {
             // The trailing 4 requests an account on the same infrastructure version that Connect
             // accepts, so the fresh account can be logged in to at once.
-            var rq = AnonymousRequestFactory.Instance.Request<JSONNewSysatiaStruct>(Dispatcher.Sysatia, "newSysatia", email, name, surname, password, country.Name, language.TwoLetterISOLanguageName, 4);
+            var rq = AnonymousRequestFactory.Instance.Request<JSONNewSysatiaStruct>(Dispatcher.Sysatia, "newSysatia", new { email, name, surname, password, country = country.Name, language = language.TwoLetterISOLanguageName, infraVersion = 4 });
             rq.Check();
 
             // Logs in right after creation to return a usable account instead of the raw creation
@@ -72,13 +72,13 @@ namespace Telmeria.EvriLix
 
         public void RecoverPasswordFromEmail(string email)
         {
-            var rq = SessionLessRequestFactory.Instance.Request<bool?>(Dispatcher.SessionHandler, "startPasswordRecover", email, "sysatia");
+            var rq = SessionLessRequestFactory.Instance.Request<bool?>(Dispatcher.SessionHandler, "startPasswordRecover", new { email, context = "sysatia" });
             rq.Check();
         }
 
         public IList<IContract> GetSysatiaAgreements(RegionInfo country)
         {
-            var rq = AnonymousRequestFactory.Instance.Request<List<IContract>>(Dispatcher.Sysatia, "getSysatiaAgreements", "25g", country.Name, true);
+            var rq = AnonymousRequestFactory.Instance.Request<List<IContract>>(Dispatcher.Sysatia, "getSysatiaAgreements", new { offer = "25g", country = country.Name, withText = true });
             // Unlike the other requests, an error here surfaces as a plain Exception carrying only
             // the service message.
             if (rq.error != null) throw new Exception(rq.error.message);
@@ -94,7 +94,7 @@ namespace Telmeria.EvriLix
             {
                 AssemblyName assembly = Assembly.GetEntryAssembly().GetName();
                 var rq = SessionLessRequestFactory.Instance.Request<JSONGreeting>(Dispatcher.Common, "greeting",
-                    Environment.OSVersion.VersionString, "sysatia-sync", assembly.Version.ToString(), culture.TwoLetterISOLanguageName);
+                    new { os = Environment.OSVersion.VersionString, application = "sysatia-sync", version = assembly.Version.ToString(), language = culture.TwoLetterISOLanguageName });
                 var greetings = rq.CheckAnswer();
 
                 // A relative or malformed upgrade link is dropped so callers only ever see null or
@@ -136,7 +136,7 @@ namespace Telmeria.EvriLix
             }
 
             var rq = AnonymousRequestFactory.Instance.Request<string>(Dispatcher.Sysatia, "getSlideShowUrl",
-                assembly.Name, assembly.Version.ToString(), platform, culture.TwoLetterISOLanguageName.ToLower());
+                new { application = assembly.Name, version = assembly.Version.ToString(), platform, language = culture.TwoLetterISOLanguageName.ToLower() });
             // A service error yields null and a warning rather than an exception; a malformed
             // answer still throws from the Uri constructor.
             if(rq.error != null)
@@ -152,7 +152,7 @@ namespace Telmeria.EvriLix
         {
             // The last used nic and account come from the most recent successful Connect and stay
             // "<unknown>" until then.
-            BugReporter.Report(platform, customerComment, LastUsedNic, LastUsedAccount, applicationName, applicationVersion, session, reference, reportType, report, customerComment);
+            BugReporter.Report(platform, customerUuid, LastUsedNic, LastUsedAccount, applicationName, applicationVersion, session, reference, reportType, report, customerComment);
 
         }
     }

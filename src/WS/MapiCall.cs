@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Telmeria.Sysatia.Interface.Exceptions;
-using Telmeria.Sysatia.Interface.WS;
 using Telmeria.WS.SessionType;
 using Telmeria.WS.Util;
 using System;
@@ -11,7 +10,7 @@ using System.Linq;
 using System.Net;
 using System.Reflection;
 using System.Text;
-using NetworkTools;
+using System.Web;
 
 namespace Telmeria.WS
 {

@@ -39,7 +39,7 @@ namespace Telmeria.EvriLix.Swift
                 // The resource is URL-encoded as a single path segment, and "+" is turned back
                 // into "%20" because form encoding writes spaces as "+", which Swift would read
                 // literally.
-                builder.Path += '/' + NetworkTools.HttpUtility.UrlEncode(resource, Encoding.UTF8).Replace("+", "%20");
+                builder.Path += '/' + System.Web.HttpUtility.UrlEncode(resource, Encoding.UTF8).Replace("+", "%20");
             }
 
             if (null != query)
@@ -78,7 +78,7 @@ namespace Telmeria.EvriLix.Swift
         {
             // Only values are encoded; keys go out verbatim, so callers must pass keys that need
             // no escaping.
-            var pairs = query.Select(p => string.Format("{0}={1}", p.Key, NetworkTools.HttpUtility.UrlEncode(p.Value)));
+            var pairs = query.Select(p => string.Format("{0}={1}", p.Key, System.Web.HttpUtility.UrlEncode(p.Value)));
 
             return string.Join("&", pairs);
         }

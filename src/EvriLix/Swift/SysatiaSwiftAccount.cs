@@ -46,7 +46,7 @@ namespace Telmeria.EvriLix.Swift
                 // unchanged.
                 _session = new RegisteredSessionFactory(_sysatia.Nic, _password, PasswordTypeEnum.password);
             }
-            catch(WebServiceException e) when(e.Status == ErrorStatusEnum.BAD_LOGIN)
+            catch(WebServiceException e) when(e.Status == WebserviceStatus.BAD_LOGIN)
             {
                 throw new LoginException("Bad identifiers", Translations.BAD_IDENTIFIERS, e);
             }
@@ -113,7 +113,7 @@ namespace Telmeria.EvriLix.Swift
         void RefreshSwiftClient()
         {
             //Obtain a token/endpoint tuple using provided username and password
-            JSONSysatiaFullStruct sysatiaDetails = _session.Request<JSONSysatiaFullStruct>(Dispatcher.Sysatia, "getSysatia", _sysatia.Id).CheckAnswer();
+            JSONSysatiaFullStruct sysatiaDetails = _session.Request<JSONSysatiaFullStruct>(Dispatcher.Sysatia, "getSysatia", new { sysatiaId = _sysatia.Id }).CheckAnswer();
 
 
             // throw if sysatia account is not "ok"/"creation"
@@ -458,20 +458,20 @@ namespace Telmeria.EvriLix.Swift
 
         public IEnumerable<IPublishUrl> GetAllPublications()
         {
-            return _session.Request<List<JSONPublishUrl>>(Dispatcher.Sysatia, "getPublications", _sysatia.Id).CheckAnswer();
+            return _session.Request<List<JSONPublishUrl>>(Dispatcher.Sysatia, "getPublications", new { sysatiaId = _sysatia.Id }).CheckAnswer();
         }
 
         public IPublishUrl Publish(IStorableObject obj, string comment)
         {
             // The path is reduced to a single leading slash, e.g. "/a/b/" becomes "/a/b", then URI
             // escaped. Folders publish as container resources.
-            return _session.Request<JSONPublishUrl>(Dispatcher.Sysatia, "newPublication", _sysatia.Id, Uri.EscapeUriString('/' + obj.RelativePath.Trim('/')), obj.IContainer.Name, comment,
-                    new JSONPublicationParameters { FileResourceType = obj.Folder ? ResourceTypeEnum.Container : ResourceTypeEnum.FileObject, Privileges = PublishModeEnum.Public }).CheckAnswer();
+            return _session.Request<JSONPublishUrl>(Dispatcher.Sysatia, "newPublication", new { sysatiaId = _sysatia.Id, fileResource = Uri.EscapeUriString('/' + obj.RelativePath.Trim('/')), containerName = obj.IContainer.Name, comment,
+                    parameters = new JSONPublicationParameters { FileResourceType = obj.Folder ? ResourceTypeEnum.Container : ResourceTypeEnum.FileObject, Privileges = PublishModeEnum.Public } }).CheckAnswer();
         }
 
         public void Unpublish(IStorableObject obj)
         {
-            var response = _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", _sysatia.Id, '/' + obj.RelativePath, obj.IContainer.Name).CheckAnswer();
+            var response = _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", new { sysatiaId = _sysatia.Id, fileResource = '/' + obj.RelativePath, containerName = obj.IContainer.Name }).CheckAnswer();
         }
         #endregion
 
@@ -564,7 +564,7 @@ namespace Telmeria.EvriLix.Swift
 
         public void ResendActicationEmail()
         {
-            var response = _session.Request<bool>(Dispatcher.Sysatia, "resendActivationEmail", _sysatia.Id).CheckAnswer();
+            var response = _session.Request<bool>(Dispatcher.Sysatia, "resendActivationEmail", new { sysatiaId = _sysatia.Id }).CheckAnswer();
         }
 
 

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Telmeria.Sysatia.Interface.Exceptions;
-using NetworkTools;
+using System.Web;
 using System.Security.Cryptography;
 using Telmeria.WS.Util;
 using Telmeria.WS.SessionType;

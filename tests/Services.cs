@@ -1,0 +1,82 @@
+using System;
+using System.Globalization;
+using System.IO;
+using System.Threading;
+using Telmeria.EvriLix;
+using Telmeria.Sysatia.Interface;
+
+namespace Backend.Tests
+{
+    /// <summary>
+    /// The caller's part: its own containers and objects, as the sync program hands them in.
+    /// </summary>
+    class Container : IContainer
+    {
+        public Container(string name) { Name = name; }
+        public string Name { get; }
+    }
+
+    class Item : IStorableObject
+    {
+        public Item(string container, string path, long size = 0, IHash hash = null, bool folder = false)
+        {
+            IContainer = new Container(container);
+            RelativePath = path;
+            Size = size;
+            Hash = hash;
+            Folder = folder;
+        }
+
+        public IContainer IContainer { get; }
+        public string RelativePath { get; }
+        public IHash Hash { get; }
+        public long Size { get; }
+        public string MimeType { get { return "application/octet-stream"; } }
+        public bool Folder { get; }
+    }
+
+    static class Services
+    {
+        public static readonly CancellationToken None = CancellationToken.None;
+
+        public static string NewEmail()
+        {
+            return Guid.NewGuid().ToString("N") + "@example.com";
+        }
+
+        /// <summary>
+        /// A fresh account with one container "files", so that tests share nothing.
+        /// </summary>
+        public static IAccount NewAccount()
+        {
+            var account = new SysatiaAccountHandler().CreateAccount(NewEmail(), "Test", "User", "secret", new RegionInfo("FR"), new CultureInfo("fr-FR"));
+            account.CreateContainer(new Container("files"), None);
+            return account;
+        }
+
+        public static byte[] Data(int size, int seed = 1)
+        {
+            var data = new byte[size];
+            new Random(seed).NextBytes(data);
+            return data;
+        }
+
+        /// <summary>
+        /// Uploads data with the hash the account computes for it, as the sync program does.
+        /// </summary>
+        public static Item Put(IAccount account, string path, byte[] data)
+        {
+            var hash = account.ComputeHash(null, new MemoryStream(data), None);
+            var item = new Item("files", path, data.Length, hash);
+            account.Put(new MemoryStream(data), item, None);
+            return item;
+        }
+
+        public static byte[] Get(IAccount account, IStorableObject item)
+        {
+            var output = new MemoryStream();
+            account.Get(output, item, None);
+            return output.ToArray();
+        }
+    }
+}
