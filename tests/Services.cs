@@ -1,9 +1,12 @@
 using System;
 using System.Globalization;
 using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Telmeria.EvriLix;
 using Telmeria.Sysatia.Interface;
+using Newtonsoft.Json.Linq;
 
 namespace Backend.Tests
 {
@@ -47,9 +50,9 @@ namespace Backend.Tests
         /// <summary>
         /// A fresh account with one container "files", so that tests share nothing.
         /// </summary>
-        public static IAccount NewAccount()
+        public static IAccount NewAccount(string email = null)
         {
-            var account = new SysatiaAccountHandler().CreateAccount(NewEmail(), "Test", "User", "secret", new RegionInfo("FR"), new CultureInfo("fr-FR"));
+            var account = new SysatiaAccountHandler().CreateAccount(email ?? NewEmail(), "Test", "User", "secret", new RegionInfo("FR"), new CultureInfo("fr-FR"));
             account.CreateContainer(new Container("files"), None);
             return account;
         }
@@ -70,6 +73,33 @@ namespace Backend.Tests
             var item = new Item("files", path, data.Length, hash);
             account.Put(new MemoryStream(data), item, None);
             return item;
+        }
+
+        /// <summary>
+        /// A hash of data cut into segments of the given lengths (the rest in a last one), restored
+        /// from its records as the sync program restores a stored hash.
+        /// </summary>
+        public static IHash Segmented(IAccount account, byte[] data, params int[] lengths)
+        {
+            var records = new MemoryStream();
+            int offset = 0;
+            foreach (int length in lengths.Append(data.Length - lengths.Sum()))
+            {
+                records.Write(BitConverter.GetBytes((long) length));
+                records.Write(BitConverter.GetBytes(16));
+                records.Write(MD5.HashData(data.AsSpan(offset, length)));
+                offset += length;
+            }
+
+            return account.DeserializeHash(records.ToArray());
+        }
+
+        /// <summary>
+        /// What the web-service stand-in has kept under that name.
+        /// </summary>
+        public static JArray Kept(string name)
+        {
+            return (JArray) JObject.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("TELMERIA_WS_STATE")))[name];
         }
 
         public static byte[] Get(IAccount account, IStorableObject item)

@@ -1,0 +1,38 @@
+using System.Collections.Generic;
+using System.Linq;
+using Telmeria.Sysatia.Interface.Exceptions;
+using Xunit;
+using static Backend.Tests.Services;
+
+namespace Backend.Tests
+{
+    public class ContainerTests
+    {
+        [Fact]
+        public void ContainerLivesWithItsMetadataAndStatistics()
+        {
+            var account = NewAccount();
+            var photos = new Container("photos");
+            account.CreateContainer(photos, None, new Dictionary<string, string> { { "Color", "blue" } });
+            Assert.Equal(new[] { "files", "photos" }, account.Containers(None).Select(c => c.Name).OrderBy(n => n));
+            Assert.Same(StorageError.ContainerAlreadyExists, Assert.Throws<StorageError>(() => account.CreateContainer(photos, None)));
+
+            account.AddContainerMetadata(photos, None, new Dictionary<string, string> { { "Size", "big" } });
+            var metadata = account.Metadata(photos, None);
+            Assert.Equal("blue", metadata["color"]);
+            Assert.Equal("big", metadata["size"]);
+
+            var item = new Item("photos", "p.jpg", 1234, account.ComputeHash(null, new System.IO.MemoryStream(Data(1234)), None));
+            account.Put(new System.IO.MemoryStream(Data(1234)), item, None);
+            var statistics = account.GetContainerStatistics(photos, None);
+            Assert.Equal(1, statistics.ObjectCount);
+            Assert.Equal(1234, statistics.BytesUsed);
+
+            Assert.Same(StorageError.ContanierNotEmpty, Assert.Throws<StorageError>(() => account.DeleteContainer(photos, None)));
+            account.Delete(item, None);
+            account.DeleteContainer(photos, None);
+            Assert.Equal(new[] { "files" }, account.Containers(None).Select(c => c.Name));
+            Assert.Same(StorageError.ContainerMissing, Assert.Throws<StorageError>(() => account.Metadata(photos, None)));
+        }
+    }
+}
