@@ -46,6 +46,12 @@ namespace Backend.Tests
             Assert.Equal(hash, found.Hash);
             Assert.Equal(hash, _account.List(new Item("files", ""), None).Single().Hash);
             Assert.Equal(data, Get(_account, item));
+
+            // Uploaded again with its last segment changed: the segments already there are kept.
+            Data(2000, 2).CopyTo(data, 8000);
+            hash = Segmented(_account, data, 4000, 4000);
+            _account.Put(new MemoryStream(data), new Item("files", "big.bin", data.Length, hash), None);
+            Assert.Equal(data, Get(_account, new Item("files", "big.bin", data.Length, hash)));
         }
 
         [Fact]
