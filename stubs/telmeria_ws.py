@@ -110,8 +110,11 @@ def call(function, p, session, base):
     acc = account_of(session, p)
     if function == "getSysatia":
         storage = "%s/v1/AUTH_%s" % (SWIFT, acc["id"])
-        return dict(short(acc), email=acc["email"], quota=acc["quota"], used="0", version=acc["infraVersion"],
-                    activatedFeatures=[], credentials={"username": base64.b64encode(storage.encode()).decode(), "secret": swift_token()})
+        token = swift_token()
+        with urllib.request.urlopen(urllib.request.Request(storage, method="HEAD", headers={"X-Auth-Token": token})) as resp:
+            used = resp.headers.get("X-Account-Bytes-Used", "0")
+        return dict(short(acc), email=acc["email"], quota=acc["quota"], used=used, version=acc["infraVersion"],
+                    activatedFeatures=[], credentials={"username": base64.b64encode(storage.encode()).decode(), "secret": token})
     if function == "resendActivationEmail":
         KEPT["activationEmails"].append({"sysatiaId": acc["id"], "email": acc["email"], "date": now()})
         return True

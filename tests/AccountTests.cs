@@ -52,12 +52,10 @@ namespace Backend.Tests
         [Fact]
         public void LinksCarryTheSession()
         {
-            var account = NewAccount();
-            foreach (string link in new[] { account.WebAppUrl, account.UpgradeUrl })
-            {
-                var query = System.Web.HttpUtility.ParseQueryString(new Uri(link).Query);
-                Assert.Equal(3, query.AllKeys.Count(k => !string.IsNullOrEmpty(query[k]) && k != "uid"));
-            }
+            var account = (Telmeria.EvriLix.Swift.SysatiaSwiftAccount) NewAccount();
+            var session = account._session.Session;
+            Assert.Contains("&sessionId=" + session.Session.Id + "&sessionKey=" + session.Token, account.WebAppUrl);
+            Assert.Contains("&sid=" + session.Session.Id + "&t=" + session.Token, account.UpgradeUrl);
         }
     }
 }
