@@ -23,7 +23,7 @@ namespace Telmeria.EvriLix
             var req = (HttpWebRequest) WebRequest.Create(uri);
             req.Method = method;
             req.AllowWriteStreamBuffering = false;
-            foreach (var h in headers ?? Enumerable.Empty<KeyValuePair<string, string>>())
+            foreach (var h in headers)
             {
                 switch (h.Key.ToLowerInvariant())
                 {
