@@ -160,8 +160,9 @@ class Handler(BaseHTTPRequestHandler):
                         raise Error(NOT_CREDENTIALS, "unknown session or bad signature")
                 reply["answer"] = call(self.path.rstrip("/").rsplit("/", 1)[-1], params, session, base)
                 if STATE_FILE:
-                    with open(STATE_FILE, "w") as f:
+                    with open(STATE_FILE + ".new", "w") as f:
                         json.dump(KEPT, f, indent=1)
+                    os.replace(STATE_FILE + ".new", STATE_FILE)
         except Error as e:
             reply["error"] = {"status": str(e.status), "message": str(e), "exceptionType": "Error", "__class": "Error"}
         body = json.dumps(reply).encode()

@@ -18,7 +18,7 @@ namespace Telmeria.EvriLix.Swift
         /// </summary>
         public void Upload(SwiftClient c, Stream input, Object target, IDictionary<string, string> metadata, ICacheHelper cacheHelper)
         {
-            var headers = new[] { new KeyValuePair<string, string>("Content-Type", MimeType ?? "application/octet-stream") }
+            var headers = new[] { new KeyValuePair<string, string>("Content-Type", MimeType) }
                 .Concat((metadata ?? new Dictionary<string, string>()).Select(m => new KeyValuePair<string, string>("X-Object-Meta-" + m.Key, m.Value)));
 
             if (_segments.Segments.Count <= 1)
@@ -78,7 +78,6 @@ namespace Telmeria.EvriLix.Swift
 
             var sourceSegments = GetSegmentsHash(c, manifest);
             _segments = sourceSegments.Item1;
-            Size = _segments.Size;
 
             var manifestHeaders = new[] { new KeyValuePair<string, string>("Content-Type", SwiftUtils.GetHeaderOrDefault(sourceHeaders, "Content-Type")) }.Concat(metaHeaders);
             DateTime serverDate = MultiSegmentCreate(c, manifestHeaders,
