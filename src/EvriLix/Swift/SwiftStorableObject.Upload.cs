@@ -19,7 +19,7 @@ namespace Telmeria.EvriLix.Swift
         public void Upload(SwiftClient c, Stream input, Object target, IDictionary<string, string> metadata, ICacheHelper cacheHelper)
         {
             var headers = new[] { new KeyValuePair<string, string>("Content-Type", MimeType) }
-                .Concat((metadata ?? new Dictionary<string, string>()).Select(m => new KeyValuePair<string, string>("X-Object-Meta-" + m.Key, m.Value)));
+                .Concat(MakeMetadataHeaders(metadata));
 
             if (_segments.Segments.Count <= 1)
             {
@@ -40,6 +40,11 @@ namespace Telmeria.EvriLix.Swift
 
         #endregion
         #region Private methods
+
+        private static IEnumerable<KeyValuePair<string, string>> MakeMetadataHeaders(IDictionary<string, string> metadata)
+        {
+            return (metadata ?? new Dictionary<string, string>()).Select(m => new KeyValuePair<string, string>("X-Object-Meta-" + m.Key, m.Value));
+        }
 
         private void UploadSegment(SwiftClient c, string resource, IEnumerable<KeyValuePair<string, string>> headers, Stream input, long length, Object target)
         {
@@ -63,7 +68,7 @@ namespace Telmeria.EvriLix.Swift
         /// </summary>
         private void InternalCopyFrom(SwiftClient c, SwiftStorableObject source, IDictionary<string, string> metadata, ICacheHelper cacheHelper, IEnumerable<KeyValuePair<string, string>> sourceHeaders)
         {
-            var metaHeaders = (metadata ?? new Dictionary<string, string>()).Select(m => new KeyValuePair<string, string>("X-Object-Meta-" + m.Key, m.Value));
+            var metaHeaders = MakeMetadataHeaders(metadata);
             string manifest = SwiftUtils.GetHeaderOrDefault(sourceHeaders, "X-Object-Manifest");
             if (manifest == null)
             {
