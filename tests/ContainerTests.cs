@@ -22,8 +22,7 @@ namespace Backend.Tests
             Assert.Equal("blue", metadata["color"]);
             Assert.Equal("big", metadata["size"]);
 
-            var item = new Item("photos", "p.jpg", 1234, account.ComputeHash(null, new System.IO.MemoryStream(Data(1234)), None));
-            account.Put(new System.IO.MemoryStream(Data(1234)), item, None);
+            var item = Put(account, "p.jpg", Data(1234), "photos");
             var statistics = account.GetContainerStatistics(photos, None);
             Assert.Equal(1, statistics.ObjectCount);
             Assert.Equal(1234, statistics.BytesUsed);

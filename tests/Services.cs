@@ -67,10 +67,10 @@ namespace Backend.Tests
         /// <summary>
         /// Uploads data with the hash the account computes for it, as the sync program does.
         /// </summary>
-        public static Item Put(IAccount account, string path, byte[] data)
+        public static Item Put(IAccount account, string path, byte[] data, string container = "files")
         {
             var hash = account.ComputeHash(null, new MemoryStream(data), None);
-            var item = new Item("files", path, data.Length, hash);
+            var item = new Item(container, path, data.Length, hash);
             account.Put(new MemoryStream(data), item, None);
             return item;
         }
