@@ -56,10 +56,6 @@ def swift_token():
         return resp.headers["X-Auth-Token"]
 
 
-def same_resource(a, b):
-    return urllib.parse.unquote(a).rstrip("/") == urllib.parse.unquote(b).rstrip("/")
-
-
 def version_tuple(v):
     return tuple(int(x) for x in v.split("."))
 
@@ -131,7 +127,7 @@ def call(function, p, session, base):
         return pub
     if function == "deletePublication":
         found = [pub for pub in KEPT["publications"] if pub["sysatiaId"] == acc["id"] and pub["containerName"] == p.get("containerName")
-                 and same_resource(pub["fileResource"], p.get("fileResource", ""))]
+                 and pub["fileResource"] == p.get("fileResource")]
         if not found:
             raise Error(BAD_PARAMETERS, "no such publication")
         for pub in found:

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Telmeria.Sysatia.Interface.Exceptions;
 using Xunit;
 using static Backend.Tests.Services;
@@ -26,6 +27,21 @@ namespace Backend.Tests
             var statistics = account.GetContainerStatistics(photos, None);
             Assert.Equal(1, statistics.ObjectCount);
             Assert.Equal(1234, statistics.BytesUsed);
+
+            // A call that reloads the list for a missing container leaves the others in view.
+            var reload = Task.Run(() =>
+            {
+                for (int i = 0; i < 100; i++)
+                {
+                    Assert.Throws<StorageError>(() => account.Exists(new Item("missing", "x"), None));
+                }
+            });
+            while (!reload.IsCompleted)
+            {
+                Assert.Equal(new[] { "files", "photos" }, account.Containers(None).Select(c => c.Name).OrderBy(n => n));
+                Assert.NotNull(account.Exists(item, None));
+            }
+            reload.Wait();
 
             Assert.Same(StorageError.ContanierNotEmpty, Assert.Throws<StorageError>(() => account.DeleteContainer(photos, None)));
             account.Delete(item, None);

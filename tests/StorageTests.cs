@@ -1,6 +1,8 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Telmeria.EvriLix.Swift;
 using Telmeria.Sysatia.Interface;
 using Telmeria.Sysatia.Interface.Exceptions;
 using Xunit;
@@ -127,6 +129,13 @@ namespace Backend.Tests
             Assert.Empty(Paths(""));
             // The container's statistics count its segments too.
             Assert.Equal(0, _account.GetContainerStatistics(new Container("files"), None).BytesUsed);
+
+            // Without recursion only the folder itself goes.
+            _account.Mkdir(new Item("files", "k", folder: true), None);
+            Put(_account, "k/c.txt", Data(10));
+            var folder = (SwiftStorableObject) _account.Exists(new Item("files", "k"), None);
+            ((SysatiaSwiftAccount) _account).ProtectSwiftCall(None, c => folder.Delete(c, null, false));
+            Assert.Equal(new[] { "k/c.txt" }, Paths(""));
         }
 
         [Fact]
@@ -145,6 +154,11 @@ namespace Backend.Tests
             // An excluded folder takes its content with it, and the listing goes on after it.
             Assert.Equal(new[] { "a", "d", "d/b", "d/f", "d0" }, Paths("", true, p => p == "d/e"));
             Assert.Equal(new[] { "a", "d0" }, Paths("", true, p => p == "d"));
+
+            // A full page of 10000 entries, one of them a subdirectory, is followed by the next.
+            Parallel.For(0, 10000, new ParallelOptions { MaxDegreeOfParallelism = 8 }, i => _account.Mkdir(new Item("files", "many/" + i.ToString("D5"), folder: true), None));
+            Put(_account, "many/00000/x", Data(10));
+            Assert.Equal(10000, Paths("many", false).Length);
         }
 
         [Fact]

@@ -84,7 +84,7 @@ namespace Telmeria.EvriLix
                     throw new LoginException("Storage refused the token for " + _request.RequestUri, null);
                 }
 
-                return new HttpResponse(resp);
+                return new HttpResponse(resp, this);
             }
 
             T Call<T>(Func<T> call)
@@ -109,10 +109,12 @@ namespace Telmeria.EvriLix
         class HttpResponse : IHttpResponse
         {
             readonly HttpWebResponse _response;
+            readonly HttpRequest _request;
 
-            public HttpResponse(HttpWebResponse response)
+            public HttpResponse(HttpWebResponse response, HttpRequest request)
             {
                 _response = response;
+                _request = request;
                 // Copied with lower-case names, so they stay readable once the response is closed.
                 Headers = response.Headers.AllKeys.Select(k => new KeyValuePair<string, string>(k.ToLowerInvariant(), response.Headers[k])).ToList();
             }
@@ -142,6 +144,7 @@ namespace Telmeria.EvriLix
             public void Dispose()
             {
                 _response.Dispose();
+                _request.Dispose();
             }
         }
 

@@ -61,12 +61,17 @@ namespace Telmeria.EvriLix.Swift
             IEnumerable<KeyValuePair<string, string>> query = null,
             IEnumerable<KeyValuePair<string, string>> headers = null)
         {
-            // The request is disposed once the response is obtained; the caller owns the returned
-            // response and must dispose it.
-            using (var req = this.Request(method, resource, query, headers))
+            // The request is released with the returned response, which the caller owns and must
+            // dispose; without a response it is released at once.
+            var req = this.Request(method, resource, query, headers);
+            try
             {
-                var ret = req.GetResponse();
-                return ret;
+                return req.GetResponse();
+            }
+            catch
+            {
+                req.Dispose();
+                throw;
             }
         }
 

@@ -108,17 +108,17 @@ namespace Telmeria.EvriLix.Swift
                     {
                         foreach (var obj in StreamDeserialize<SwiftStorableObject>(SysatiaSwiftAccount.Serializer, jsonReader))
                         {
-                            // Entries with no path do not count toward the page size and do not
-                            // move the marker.
+                            // Every entry counts toward the page size, so that a page holding
+                            // entries with no path, such as the subdirectories of a non-recursive
+                            // listing, does not look short and stop paging early.
+                            ++count;
                             if (null == obj.RelativePath)
                             {
                                 continue;
                             }
 
-                            // The marker and count advance for excluded entries too; otherwise a
-                            // page full of excluded items would look short and stop paging early.
+                            // The marker advances for excluded entries too.
                             lastItem = obj.RelativePath;
-                            ++count;
 
                             if (excludeFilter(obj.RelativePath))
                             {

@@ -195,11 +195,11 @@ namespace Telmeria.EvriLix.Swift
                         if (h.Key.StartsWith("X-Object-Meta-", StringComparison.OrdinalIgnoreCase))
                         {
                             string s = h.Key.Substring("X-Object-Meta-".Length);
-                            if (s == "hubiccreating")
+                            if (s.Equals("hubiccreating", StringComparison.OrdinalIgnoreCase))
                             {
                                 overridenContentType = "sysatia/uploading";
                             }
-                            else if (s == "hubicdeleting")
+                            else if (s.Equals("hubicdeleting", StringComparison.OrdinalIgnoreCase))
                             {
                                 overridenContentType = "sysatia/deleting";
                             }
@@ -392,7 +392,7 @@ namespace Telmeria.EvriLix.Swift
                 return;
             }
 
-            InternalDelete(c, cacheHelper, headers, RecurseStrategy.Recursive);
+            InternalDelete(c, cacheHelper, headers, recursive ? RecurseStrategy.Recursive : RecurseStrategy.NonRecusive);
         }
 
         #endregion
@@ -481,7 +481,7 @@ namespace Telmeria.EvriLix.Swift
 
             // First check what is already on the remote
             var headers = DoHead(c);
-            string prefix = headers?.FirstOrDefault(h => h.Key == "x-object-manifest").Value;
+            string prefix = headers?.GetHeaderOrDefault("X-Object-Manifest");
 
             SwiftObjectSegments remoteSegments = null;
             string finalSegmentContainer = null;

@@ -140,7 +140,7 @@ namespace Telmeria.EvriLix.Swift
         void UnprotectedInitializeContainers(SwiftClient c)
         {
             //Initialize container list
-            _containers.Clear();
+            var found = new Dictionary<string, SwiftContainer>();
             // An empty path with format=json lists the account's containers as JSON.
             using (IHttpResponse response = c.RequestResponse("GET", string.Empty, new KeyValuePair<string, string>[] { JsonFormat }, null))
             {
@@ -167,13 +167,16 @@ namespace Telmeria.EvriLix.Swift
 
 
 
-                        _containers[cont.Name] = cont;
+                        found[cont.Name] = cont;
                     }
 
 
                 }
 
             }
+
+            // The new list replaces the old one whole, so concurrent calls never see it half built.
+            _containers = found;
         }
 
         /// <summary>
@@ -471,7 +474,7 @@ namespace Telmeria.EvriLix.Swift
 
         public void Unpublish(IStorableObject obj)
         {
-            var response = _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", new { sysatiaId = _sysatia.Id, fileResource = '/' + obj.RelativePath, containerName = obj.IContainer.Name }).CheckAnswer();
+            var response = _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", new { sysatiaId = _sysatia.Id, fileResource = Uri.EscapeUriString('/' + obj.RelativePath.Trim('/')), containerName = obj.IContainer.Name }).CheckAnswer();
         }
         #endregion
 
