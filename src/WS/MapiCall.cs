@@ -202,6 +202,7 @@ namespace Telmeria.WS
     public class AnonymousRequestFactory : RestRequestFactory
     {
         private static AnonymousRequestFactory _instance;
+        private static readonly object _instanceLock = new object();
 
         public AnonymousRequestFactory() : base()
         {
@@ -212,12 +213,16 @@ namespace Telmeria.WS
         {
             get
             {
-                if (_instance == null)
+                lock (_instanceLock)
                 {
-                    _instance = new AnonymousRequestFactory();
-                    // Fetches the anonymous session at once, so the first access performs a
-                    // network call.
-                    _instance.RefreshSession();
+                    if (_instance == null)
+                    {
+                        var instance = new AnonymousRequestFactory();
+                        // Fetches the anonymous session at once, so the first access performs a
+                        // network call; the instance is handed out only once it has its session.
+                        instance.RefreshSession();
+                        _instance = instance;
+                    }
                 }
                 return _instance;
             }
