@@ -24,19 +24,19 @@ namespace Telmeria.EvriLix
         {
             // Asks the service for every account tied to this login; an empty list is what
             // separates bad identifiers from an account that only needs migration.
-            var hubics = AnonymousRequestFactory.Instance.Request<List<JSONSysatiaStruct>>(Dispatcher.Sysatia, "getHubics", new { login }).CheckAnswer();
+            var accounts = AnonymousRequestFactory.Instance.Request<List<JSONSysatiaStruct>>(Dispatcher.Sysatia, "getHubics", new { login }).CheckAnswer();
 
             // Only an account on infrastructure version 4 with a known offer can be used; the
             // first match wins when several qualify.
-            var sysatia = hubics.FirstOrDefault(h => h.InfraVersion == 4 && h.Offer != SysatiaOfferEnum.Unknown);
+            var sysatia = accounts.FirstOrDefault(h => h.InfraVersion == 4 && h.Offer != SysatiaOfferEnum.Unknown);
 
             if (sysatia == null)
             {
                 // Accounts exist but none qualifies, so the id and offer of each are logged before
                 // asking the user to migrate.
-                if (hubics.Count > 0)
+                if (accounts.Count > 0)
                 {
-                    var acclist = string.Concat(hubics.Select(h => string.Format("{0} : {1}\n", h.Id, h.Offer)));
+                    var acclist = string.Concat(accounts.Select(h => string.Format("{0} : {1}\n", h.Id, h.Offer)));
                     Log.Main.Error("No compatible account for {0}: \n" + acclist, login);
                     throw new LoginException("no compatible account", Translations.ACCOUNT_MIGRATION_NEEDED);
                 }

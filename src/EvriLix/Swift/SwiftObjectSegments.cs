@@ -49,10 +49,10 @@ namespace Telmeria.EvriLix.Swift
 
         public override bool Equals(object obj)
         {
-            return obj is SwiftObjectSegments && InernalEqual(this, (SwiftObjectSegments) obj);
+            return obj is SwiftObjectSegments && InternalEqual(this, (SwiftObjectSegments) obj);
         }
 
-        private static bool InernalEqual(SwiftObjectSegments a, SwiftObjectSegments b)
+        private static bool InternalEqual(SwiftObjectSegments a, SwiftObjectSegments b)
         {
             if (ReferenceEquals(a, b))
             {

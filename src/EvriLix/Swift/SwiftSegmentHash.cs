@@ -42,8 +42,8 @@ namespace Telmeria.EvriLix.Swift
         public byte[] Serialize()
         {
             byte[] lenBytes = BitConverter.GetBytes(Length);
-            byte[] t3 = BitConverter.GetBytes(Hash.Length);
-            return Enumerable.ToArray(Enumerable.Concat(Enumerable.Concat(lenBytes, t3), Hash));
+            byte[] hashLenBytes = BitConverter.GetBytes(Hash.Length);
+            return Enumerable.ToArray(Enumerable.Concat(Enumerable.Concat(lenBytes, hashLenBytes), Hash));
         }
 
         public static SwiftSegmentHash Deserialize(byte[] data, ref int offset)
@@ -114,7 +114,7 @@ namespace Telmeria.EvriLix.Swift
         /// </summary>
         public static IEnumerable<SwiftSegmentHash> GenerateFromStream(Stream input, IEnumerable<long> referenceSizes)
         {
-            bool segmentGernerated = false;
+            bool segmentGenerated = false;
             List<long> referenceSizesList = referenceSizes.ToList();
             if (referenceSizesList.Count > 0 && referenceSizesList[referenceSizesList.Count - 1] < 104857600L)
             {
@@ -147,7 +147,7 @@ namespace Telmeria.EvriLix.Swift
 
                     // Only generate the segment id the elements where non empty or if no valid segment has already been generated.
                     // By "empty element", I mean that the reference size where 0 or that the reference size was larger than the actual file content.
-                    if (totalRead > 0 || !segmentGernerated)
+                    if (totalRead > 0 || !segmentGenerated)
                     {
                         yield return new SwiftSegmentHash(totalRead, md5.Hash);
                     }
@@ -157,7 +157,7 @@ namespace Telmeria.EvriLix.Swift
                         break;
                     }
 
-                    segmentGernerated = true;
+                    segmentGenerated = true;
                 }
             }
         }

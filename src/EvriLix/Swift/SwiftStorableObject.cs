@@ -162,8 +162,8 @@ namespace Telmeria.EvriLix.Swift
             }
 
             manifest = null;
-            DateTime? ServerDate = null;
-            string overridenContentType = null;
+            DateTime? serverDate = null;
+            string overriddenContentType = null;
 
             foreach (var h in headers)
             {
@@ -181,7 +181,7 @@ namespace Telmeria.EvriLix.Swift
                         _lastModified = DateTime.Parse(h.Value, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                         break;
                     case "date":
-                        ServerDate = DateTime.Parse(h.Value, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
+                        serverDate = DateTime.Parse(h.Value, null, System.Globalization.DateTimeStyles.AdjustToUniversal);
                         break;
                     case "etag":
                         // A quoted ETag is the form given for manifest objects; it is not a
@@ -197,11 +197,11 @@ namespace Telmeria.EvriLix.Swift
                             string s = h.Key.Substring("X-Object-Meta-".Length);
                             if (s.Equals("hubiccreating", StringComparison.OrdinalIgnoreCase))
                             {
-                                overridenContentType = "sysatia/uploading";
+                                overriddenContentType = "sysatia/uploading";
                             }
                             else if (s.Equals("hubicdeleting", StringComparison.OrdinalIgnoreCase))
                             {
-                                overridenContentType = "sysatia/deleting";
+                                overriddenContentType = "sysatia/deleting";
                             }
 
                             if (metadata != null)
@@ -213,10 +213,10 @@ namespace Telmeria.EvriLix.Swift
                 }
             }
 
-            MimeType = overridenContentType ?? MimeType;
+            MimeType = overriddenContentType ?? MimeType;
             // A tagged object that is not hidden is a leftover: it is deleted, and the caller
             // still sees it as missing even if that delete fails.
-            if (ProcessSysatiaTags(ServerDate))
+            if (ProcessSysatiaTags(serverDate))
             {
                 try
                 {
@@ -365,13 +365,13 @@ namespace Telmeria.EvriLix.Swift
                     }
                     else
                     {
-                        obj.InternalDelete(c, cacheHelper, currentHeaders, RecurseStrategy.NonRecusive);
+                        obj.InternalDelete(c, cacheHelper, currentHeaders, RecurseStrategy.NonRecursive);
                     }
                 }
 
                 foreach (var folder in foldersToDelete)
                 {
-                    folder.Item1.InternalDelete(c, cacheHelper, folder.Item2, RecurseStrategy.NonRecusive);
+                    folder.Item1.InternalDelete(c, cacheHelper, folder.Item2, RecurseStrategy.NonRecursive);
                 }
             }
 
@@ -392,7 +392,7 @@ namespace Telmeria.EvriLix.Swift
                 return;
             }
 
-            InternalDelete(c, cacheHelper, headers, recursive ? RecurseStrategy.Recursive : RecurseStrategy.NonRecusive);
+            InternalDelete(c, cacheHelper, headers, recursive ? RecurseStrategy.Recursive : RecurseStrategy.NonRecursive);
         }
 
         #endregion
@@ -401,13 +401,13 @@ namespace Telmeria.EvriLix.Swift
         private enum RecurseStrategy
         {
             Recursive,
-            NonRecusive,
+            NonRecursive,
             FailIfChildren,
         }
 
         private void InternalDelete(SwiftClient c, ICacheHelper cacheHelper, IEnumerable<KeyValuePair<string, string>> headers, RecurseStrategy recurse)
         {
-            if ((recurse != RecurseStrategy.NonRecusive)
+            if ((recurse != RecurseStrategy.NonRecursive)
              && SwiftUtils.GetHeaderOrDefault(headers, "Content-Type").Equals("application/directory", StringComparison.InvariantCultureIgnoreCase))
             {
                 var children = _container.List(c, this.RelativePath, true, cacheHelper);
@@ -422,7 +422,7 @@ namespace Telmeria.EvriLix.Swift
                 // folder, such as nested files, go before the folder itself.
                 foreach (var sw in children.Reverse())
                 {
-                    sw.InternalDelete(c, cacheHelper, sw.DoHead(c), RecurseStrategy.NonRecusive);
+                    sw.InternalDelete(c, cacheHelper, sw.DoHead(c), RecurseStrategy.NonRecursive);
                 }
             }
 

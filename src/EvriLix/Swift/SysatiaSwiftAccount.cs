@@ -448,8 +448,8 @@ namespace Telmeria.EvriLix.Swift
 
                 // With a reference object, its segment lengths are passed on to hash generation;
                 // without one the sequence is empty.
-                var seg0Size = reference == null ? Enumerable.Empty<long>() : from s in (UnprotectedAsSwiftStorableObject(c, reference)._segments.Segments) select s.Length;
-                return new SwiftObjectSegments(SwiftSegmentHash.GenerateFromStream(new CancellableStream(input, cancelToken), seg0Size));
+                var referenceSizes = reference == null ? Enumerable.Empty<long>() : from s in (UnprotectedAsSwiftStorableObject(c, reference)._segments.Segments) select s.Length;
+                return new SwiftObjectSegments(SwiftSegmentHash.GenerateFromStream(new CancellableStream(input, cancelToken), referenceSizes));
             });
 
         }
