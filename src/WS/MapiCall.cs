@@ -128,7 +128,6 @@ namespace Telmeria.WS
                 }
                 // Masking the sign bit keeps the nonce non-negative, from 0 to 2147483647.
                 string nonce = (BitConverter.ToInt32(nonceBytes, 0) & int.MaxValue).ToString();
-                var removeSpaces = new System.Text.RegularExpressions.Regex(@"\s");
                 // Signature is SHA-1 of "url+json+nonce+token" with all whitespace removed from
                 // the JSON only, sent as 40 lowercase hex digits.
                 var hash =
@@ -136,9 +135,8 @@ namespace Telmeria.WS
                         Encoding.UTF8.GetBytes(
                             string.Format("{0}+{1}+{2}+{3}",
                             url, System.Text.RegularExpressions.Regex.Replace(jsonP, @"\s", string.Empty), nonce, sess.Token)));
-                string d = string.Concat(hash.Select(b => b.ToString("x2")));
                 formDict["nonce"] = nonce;
-                formDict["sign"] = d;
+                formDict["sign"] = string.Concat(hash.Select(b => b.ToString("x2")));
                 formDict["session"] = sess.Session.Id;
                 formDict["params"] = jsonP;
             }

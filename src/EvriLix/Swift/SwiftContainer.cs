@@ -161,7 +161,7 @@ namespace Telmeria.EvriLix.Swift
                                         // is rethrown. An object deleted between listing and
                                         // initialisation is skipped instead of failing the whole
                                         // listing.
-                                        if ((object) e == (object) StorageError.FileNotFound)
+                                        if (e == StorageError.FileNotFound)
                                         {
                                             Log.Main.Debug(
                                                 "Skip file {0} because it does not exist anymore.",

@@ -43,7 +43,7 @@ namespace Telmeria.EvriLix.Swift
         {
             byte[] lenBytes = BitConverter.GetBytes(Length);
             byte[] hashLenBytes = BitConverter.GetBytes(Hash.Length);
-            return Enumerable.ToArray(Enumerable.Concat(Enumerable.Concat(lenBytes, hashLenBytes), Hash));
+            return lenBytes.Concat(hashLenBytes).Concat(Hash).ToArray();
         }
 
         public static SwiftSegmentHash Deserialize(byte[] data, ref int offset)
@@ -121,7 +121,7 @@ namespace Telmeria.EvriLix.Swift
                 referenceSizesList[referenceSizesList.Count - 1] = 104857600L;
             }
 
-            foreach (long refSegmentSize in ((IEnumerable<long>) referenceSizesList).Concat(Enumerable.Repeat(104857600L, Int32.MaxValue)))
+            foreach (long refSegmentSize in referenceSizesList.Concat(Enumerable.Repeat(104857600L, Int32.MaxValue)))
             {
                 using (var md5 = new MD5CryptoServiceProvider())
                 {

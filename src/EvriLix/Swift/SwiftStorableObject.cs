@@ -186,7 +186,7 @@ namespace Telmeria.EvriLix.Swift
                     case "etag":
                         // A quoted ETag is the form given for manifest objects; it is not a
                         // content checksum, so the raw hash is left null.
-                        _rawHash = (h.Value[0] == '"') ? null : (HexStringConverter.HexStringToBytes(h.Value));
+                        _rawHash = (h.Value[0] == '"') ? null : HexStringConverter.HexStringToBytes(h.Value);
                         break;
                     case "x-object-manifest":
                         manifest = h.Value;

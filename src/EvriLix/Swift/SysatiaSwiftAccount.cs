@@ -448,7 +448,7 @@ namespace Telmeria.EvriLix.Swift
 
                 // With a reference object, its segment lengths are passed on to hash generation;
                 // without one the sequence is empty.
-                var referenceSizes = reference == null ? Enumerable.Empty<long>() : from s in (UnprotectedAsSwiftStorableObject(c, reference)._segments.Segments) select s.Length;
+                var referenceSizes = reference == null ? Enumerable.Empty<long>() : from s in UnprotectedAsSwiftStorableObject(c, reference)._segments.Segments select s.Length;
                 return new SwiftObjectSegments(SwiftSegmentHash.GenerateFromStream(new CancellableStream(input, cancelToken), referenceSizes));
             });
 
@@ -474,7 +474,7 @@ namespace Telmeria.EvriLix.Swift
 
         public void Unpublish(IStorableObject obj)
         {
-            var response = _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", new { sysatiaId = _sysatia.Id, fileResource = Uri.EscapeUriString('/' + obj.RelativePath.Trim('/')), containerName = obj.IContainer.Name }).CheckAnswer();
+            _session.Request<JsonResponse<List<JSONPublishUrl>>>(Dispatcher.Sysatia, "deletePublication", new { sysatiaId = _sysatia.Id, fileResource = Uri.EscapeUriString('/' + obj.RelativePath.Trim('/')), containerName = obj.IContainer.Name }).CheckAnswer();
         }
         #endregion
 
@@ -567,7 +567,7 @@ namespace Telmeria.EvriLix.Swift
 
         public void ResendActicationEmail()
         {
-            var response = _session.Request<bool>(Dispatcher.Sysatia, "resendActivationEmail", new { sysatiaId = _sysatia.Id }).CheckAnswer();
+            _session.Request<bool>(Dispatcher.Sysatia, "resendActivationEmail", new { sysatiaId = _sysatia.Id }).CheckAnswer();
         }
 
 
